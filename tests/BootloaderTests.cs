@@ -69,10 +69,7 @@ namespace TalvaTec
         [Fact]
         public void updateSendsLoadedWords()
         {
-            string path = Path.GetTempFileName();
-            File.WriteAllLines(path, new[] { ":020000040000FA", ":0410000034127856D8", ":02400E00FF3F72", ":00000001FF" });
-            uint[] data = new uint[0x10000];
-            HexOperator.loadHex(path, ref data);
+            uint[] data = HexOperatorTests.load(":020000040000FA", ":0410000034127856D8", ":02400E00FF3F72", ":00000001FF");
             UpdateOperator.update(dir + "/pc", data, s => { });
             Thread.Sleep(500);
             string text;

@@ -6,7 +6,7 @@ namespace TalvaTec
 {
     public class HexOperatorTests
     {
-        static uint[] load(params string[] lines)
+        internal static uint[] load(params string[] lines)
         {
             string path = Path.GetTempFileName();
             File.WriteAllLines(path, lines);
