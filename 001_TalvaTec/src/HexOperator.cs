@@ -133,6 +133,7 @@ namespace TalvaTec
             string line;
             StreamReader sr = File.OpenText(path);
             for (int i = 0; i < data.Length; i++) data[i] = 0;
+            using (sr) // 读完或出错时都关闭文件
             while (!done && (line = sr.ReadLine()) != null)
             {
                 int offset = 0, crc = 0;
