@@ -51,13 +51,13 @@ namespace TalvaTec
                 // 启动固件更新，设备应答程序空间地址，如"WeldeFen Bootloader Start 0x800 0x1FFF\n"
                 writeString(port, "WeldeFen Bootloader?\n");
                 string reply = readString(port);
-                string[] words = reply.Split(' ');
-                if (!reply.StartsWith("WeldeFen Bootloader Start ") || words.Length != 5)
+                string[] parts = reply.Split(' ');
+                if (!reply.StartsWith("WeldeFen Bootloader Start ") || parts.Length != 5)
                 {
                     throw new Exception("设备应答出错：" + reply);
                 }
-                uint begin = Convert.ToUInt32(words[3], 16);
-                uint end = Convert.ToUInt32(words[4].Trim(), 16);
+                uint begin = Convert.ToUInt32(parts[3], 16);
+                uint end = Convert.ToUInt32(parts[4].Trim(), 16);
                 log("程序空间：0x" + begin.ToString("X") + "~0x" + end.ToString("X"));
 
                 // 每32个字一包：块号、32个字（低字节在前）、校验和
