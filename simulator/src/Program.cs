@@ -36,7 +36,6 @@ namespace simulator
             int cs;
             byte[] buf = new byte[32 * 2 + 2];
             int i;
-            cs = 0;
             for(i=0;i< (32 * 2 + 2); i++)
             {
                 buf[i] = (byte)serialport.ReadByte();
